@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Reflection;
 using Xunit;
 
-public class Subassembly1Tests
+public class Subassembly1Tests : IDisposable
 {
     private const string Xaml = "9f8d1670b5534027944e781c64916041";
 
@@ -17,6 +17,8 @@ public class Subassembly1Tests
         foreach (string file in Directory.GetFiles(HostDir).Where(f => !f.Contains("_Proxy.dll")))
             File.Copy(file, Path.Combine(_dir, Path.GetFileName(file)));
     }
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     private string Template => Path.Combine(_dir, "ProxyDllTemplate.tpl");
 
