@@ -64,6 +64,15 @@ public class Subassembly1Tests : IDisposable
     }
 
     [Fact]
+    public void ExistingProxyIsUsedWhenTheTemplateIsGone()
+    {
+        string first = Run().Output;
+        File.Delete(Template);
+
+        Assert.Equal((0, first), Run());
+    }
+
+    [Fact]
     public void TemplateThatDoesNotCompileFailsTheRun()
     {
         File.WriteAllText(Template, "not C#");

@@ -49,8 +49,7 @@ namespace Subassembly
                 else
                 {
                     // If dll file exists, but .tpl file doesn't exist,
-                    // we don't need to generate dll proxy and initialize the methods.
-                    return;
+                    // we don't need to generate dll proxy, only initialize the methods.
                 }
             }
 
