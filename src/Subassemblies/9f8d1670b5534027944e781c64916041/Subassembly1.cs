@@ -68,10 +68,7 @@ namespace Subassembly
                 sourceCode = sourceCode.Replace("%Version_Proxy%", "11.0.656.0");
 
                 // Referenced Assembly files.
-                string requiredFile = "System.Windows.Forms.dll";
-                string requiredFile1 = "Microsoft.CSharp.dll";
-                string requiredFile2 = "System.dll";
-                string[] assemblyReferenced = { requiredFile, requiredFile1, requiredFile2 };
+                string[] assemblyReferenced = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // If dll file exists, delete it.
                 if (File.Exists(dllFile))
