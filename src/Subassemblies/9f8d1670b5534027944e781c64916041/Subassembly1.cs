@@ -30,8 +30,8 @@ namespace Subassembly
             // Check whether the .tpl file is newer than dll file. If so,
             // we need to re-generate dll file and re-initialize the methods.
             // Otherwise, we don't need to generate it and initialize the methods directly.
-            string desktopDir = Path.GetDirectoryName(Application.ExecutablePath);
-            string templateFile = Path.Combine(desktopDir, "ProxyDllTemplate.tpl");
+            string executableDir = Path.GetDirectoryName(Application.ExecutablePath);
+            string templateFile = Path.Combine(executableDir, "ProxyDllTemplate.tpl");
             bool needGenerateDll = false;
             if (!File.Exists(dllFile))
                 needGenerateDll = true;
